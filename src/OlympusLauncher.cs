@@ -125,7 +125,9 @@ internal static class OlympusLauncher
             // Checked before binding, so a missing client never holds the port.
             if (!File.Exists(exe)) throw new FileNotFoundException("L2.exe must be in the same folder.");
             listener.Start(8);
-            Listen(listener);
+            // Started on the thread pool, so its awaits do not resume through the window's
+            // context on this thread, which blocks below and never pumps it.
+            Task.Run(() => Listen(listener));
             ProcessStartInfo psi = new ProcessStartInfo(exe);
             psi.WorkingDirectory = baseDir;
             psi.UseShellExecute = false;
