@@ -31,12 +31,11 @@ public class OlympusLauncherTests : IDisposable
 
     // Starts the built launcher with its standard input and output redirected, which L2.exe
     // inherits, and presses PLAY once the welcome window is up.
-    private Process Play(string dir)
+    private void Play(string dir)
     {
         launcher = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "OlympusLauncher.exe") + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
         Xdotool("search --sync --onlyvisible --name Welcome");
         Xdotool("key Return");
-        return launcher;
     }
 
     private static TcpClient Connect()
@@ -130,7 +129,8 @@ public class OlympusLauncherTests : IDisposable
         });
         try
         {
-            Play(Game).StandardInput.WriteLine("one");
+            Play(Game);
+            launcher.StandardInput.WriteLine("one");
             Assert.Equal("ONE", Line(launcher.StandardOutput));
             using (TcpClient second = Connect())
             {
