@@ -27,14 +27,14 @@ internal static class OlympusLauncher
                 // Awaiting again raises any connection failure, such as a SocketException caught
                 // below.
                 await connect;
-                using (NetworkStream a = local.GetStream())
-                using (NetworkStream b = remote.GetStream())
+                using (NetworkStream localStream = local.GetStream())
+                using (NetworkStream remoteStream = remote.GetStream())
                 {
-                    Task t1 = a.CopyToAsync(b);
-                    Task t2 = b.CopyToAsync(a);
+                    Task toRemote = localStream.CopyToAsync(remoteStream);
+                    Task toLocal = remoteStream.CopyToAsync(localStream);
                     // Once either direction stops, leaving these blocks disposes both streams and
                     // both sockets, which also ends the other copy.
-                    await Task.WhenAny(t1, t2);
+                    await Task.WhenAny(toRemote, toLocal);
                 }
             }
             catch (IOException)
